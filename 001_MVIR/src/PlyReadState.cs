@@ -1,0 +1,15 @@
+namespace MVIR
+{
+    public enum PlyReadState
+    {
+        MagicNumber,
+
+        Format,
+
+        Header,
+
+        ElementBody,
+
+        End,
+    }
+}
