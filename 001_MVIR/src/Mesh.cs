@@ -709,7 +709,7 @@ namespace MVIR
 
                         Vector3 toCameraVec = camera.Position - pos;
                         toCameraVec.Normalize();
-                        root.TestRay(this, ref pos, ref toCameraVec, faces, dists: dists, unlimited: true);
+                        root.TestRay(this, ref pos, ref toCameraVec, faces, distances: dists, testBotSide: true);
 
                         bool isVisible = false;
 

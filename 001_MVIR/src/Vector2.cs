@@ -1,0 +1,15 @@
+namespace MVIR
+{
+    public struct Vector2
+    {
+        public double X;
+
+        public double Y;
+
+        public Vector2(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+    }
+}
