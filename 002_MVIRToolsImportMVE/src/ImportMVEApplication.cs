@@ -1,5 +1,4 @@
 using MVIR.IO;
-using MVIR.Math;
 using OpenCvSharp.CPlusPlus;
 using System;
 using System.Collections.Generic;
