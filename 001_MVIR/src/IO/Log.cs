@@ -14,6 +14,17 @@ namespace MVIR.IO
             }
         }
 
+        public static void WriteLine(string value)
+        {
+            lock (Writers)
+            {
+                foreach (ILogWriter writer in Writers)
+                {
+                    writer.WriteLine((object)value);
+                }
+            }
+        }
+
         public static void WriteLine(string format, params object[] args)
         {
             lock (Writers)
