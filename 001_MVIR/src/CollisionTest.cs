@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace MVIR
 {
@@ -18,30 +17,28 @@ namespace MVIR
 
             Vector3[] edges = { b - a, c - b, a - c };
             Vector3[] boxAxes = { new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1) };
-            List<Vector3> axes = new List<Vector3>(boxAxes);
 
             Vector3 axis;
             Vector3.Cross(ref edges[0], ref edges[1], out axis);
-            axes.Add(axis);
-            for (int e = 0; e < 3; e++)
+            if (Separates(axis, a, b, c, half))
             {
-                for (int i = 0; i < 3; i++)
-                {
-                    Vector3.Cross(ref edges[e], ref boxAxes[i], out axis);
-                    axes.Add(axis);
-                }
+                return false;
             }
 
-            foreach (Vector3 each in axes)
+            for (int i = 0; i < 3; i++)
             {
-                double p0 = Vector3.Dot(a, each);
-                double p1 = Vector3.Dot(b, each);
-                double p2 = Vector3.Dot(c, each);
-                double radius = half.X * Math.Abs(each.X) + half.Y * Math.Abs(each.Y) + half.Z * Math.Abs(each.Z);
-
-                if (Math.Min(p0, Math.Min(p1, p2)) > radius || Math.Max(p0, Math.Max(p1, p2)) < -radius)
+                if (Separates(boxAxes[i], a, b, c, half))
                 {
                     return false;
+                }
+
+                for (int e = 0; e < 3; e++)
+                {
+                    Vector3.Cross(ref edges[e], ref boxAxes[i], out axis);
+                    if (Separates(axis, a, b, c, half))
+                    {
+                        return false;
+                    }
                 }
             }
 
@@ -97,6 +94,16 @@ namespace MVIR
             return Slab(origin.X, direction.X, box.Min.X, box.Max.X, ref near, ref far)
                 && Slab(origin.Y, direction.Y, box.Min.Y, box.Max.Y, ref near, ref far)
                 && Slab(origin.Z, direction.Z, box.Min.Z, box.Max.Z, ref near, ref far);
+        }
+
+        private static bool Separates(Vector3 axis, Vector3 a, Vector3 b, Vector3 c, Vector3 half)
+        {
+            double p0 = Vector3.Dot(a, axis);
+            double p1 = Vector3.Dot(b, axis);
+            double p2 = Vector3.Dot(c, axis);
+            double radius = half.X * Math.Abs(axis.X) + half.Y * Math.Abs(axis.Y) + half.Z * Math.Abs(axis.Z);
+
+            return Math.Min(p0, Math.Min(p1, p2)) > radius || Math.Max(p0, Math.Max(p1, p2)) < -radius;
         }
 
         private static bool Slab(double origin, double direction, double min, double max, ref double near, ref double far)

@@ -35,10 +35,15 @@ namespace MVIR.Tests
             AssertNear(expected.Z, actual.Z);
         }
 
-        private static void AssertRotation(double[] rowByRow, Quaternion rotation)
+        private static double[] RowByRow(Quaternion rotation)
         {
             Matrix4 m = Matrix4.FromQuaternion(rotation);
-            double[] actual = { m.M00, m.M01, m.M02, m.M10, m.M11, m.M12, m.M20, m.M21, m.M22 };
+            return new[] { m.M00, m.M01, m.M02, m.M10, m.M11, m.M12, m.M20, m.M21, m.M22 };
+        }
+
+        private static void AssertRotation(double[] rowByRow, Quaternion rotation)
+        {
+            double[] actual = RowByRow(rotation);
             for (int i = 0; i < 9; i++)
             {
                 AssertNear(rowByRow[i], actual[i]);
@@ -73,8 +78,7 @@ namespace MVIR.Tests
                 Assert.Equal((cameras[i].FX, cameras[i].FY, cameras[i].CX, cameras[i].CY), (loaded[i].FX, loaded[i].FY, loaded[i].CX, loaded[i].CY));
                 Assert.Equal((cameras[i].Width, cameras[i].Height), (loaded[i].Width, loaded[i].Height));
                 AssertNear(cameras[i].Position, loaded[i].Position);
-                Matrix4 m = Matrix4.FromQuaternion(cameras[i].Rotation);
-                AssertRotation(new[] { m.M00, m.M01, m.M02, m.M10, m.M11, m.M12, m.M20, m.M21, m.M22 }, loaded[i].Rotation);
+                AssertRotation(RowByRow(cameras[i].Rotation), loaded[i].Rotation);
             }
         }
 
