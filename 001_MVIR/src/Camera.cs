@@ -2,6 +2,7 @@ namespace MVIR
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
 
     public class Camera
@@ -321,13 +322,13 @@ namespace MVIR
                         string[] focalValue = line.Split(' ');
                         if (focalValue.Length == 1)
                         {
-                            currentCamera.FX = float.Parse(line);
+                            currentCamera.FX = float.Parse(line, CultureInfo.InvariantCulture);
                             currentCamera.FY = currentCamera.FX;
                         }
                         else if (focalValue.Length == 2)
                         {
-                            currentCamera.FX = float.Parse(focalValue[0]);
-                            currentCamera.FY = float.Parse(focalValue[1]);
+                            currentCamera.FX = float.Parse(focalValue[0], CultureInfo.InvariantCulture);
+                            currentCamera.FY = float.Parse(focalValue[1], CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -341,15 +342,15 @@ namespace MVIR
                         string[] centerValues = line.Split(' ');
                         if (centerValues.Length == 2)
                         {
-                            currentCamera.CX = double.Parse(centerValues[0]);
-                            currentCamera.CY = double.Parse(centerValues[1]);
+                            currentCamera.CX = double.Parse(centerValues[0], CultureInfo.InvariantCulture);
+                            currentCamera.CY = double.Parse(centerValues[1], CultureInfo.InvariantCulture);
                             currentCamera.Width = (int)(currentCamera.CX * 2);
                             currentCamera.Height = (int)(currentCamera.CY * 2);
                         }
                         else if (centerValues.Length == 4)
                         {
-                            currentCamera.CX = double.Parse(centerValues[0]);
-                            currentCamera.CY = double.Parse(centerValues[1]);
+                            currentCamera.CX = double.Parse(centerValues[0], CultureInfo.InvariantCulture);
+                            currentCamera.CY = double.Parse(centerValues[1], CultureInfo.InvariantCulture);
                             currentCamera.Width = int.Parse(centerValues[2]);
                             currentCamera.Height = int.Parse(centerValues[3]);
                         }
@@ -367,7 +368,7 @@ namespace MVIR
 
                     case LoadingState.Position: // Position
                         string[] pos = line.Split(' ');
-                        currentCamera.Position = new Vector3(float.Parse(pos[0]), float.Parse(pos[1]), float.Parse(pos[2]));
+                        currentCamera.Position = new Vector3(float.Parse(pos[0], CultureInfo.InvariantCulture), float.Parse(pos[1], CultureInfo.InvariantCulture), float.Parse(pos[2], CultureInfo.InvariantCulture));
                         state = LoadingState.AxisAngle;
                         break;
 
@@ -378,10 +379,10 @@ namespace MVIR
                     case LoadingState.Quaternion: // Quaternion
                         string[] view = line.Split(' ');
                         currentCamera.Rotation = Quaternion.Invert(new Quaternion(
-                            float.Parse(view[1]), 
-                            float.Parse(view[2]), 
-                            float.Parse(view[3]), 
-                            float.Parse(view[0])));
+                            float.Parse(view[1], CultureInfo.InvariantCulture), 
+                            float.Parse(view[2], CultureInfo.InvariantCulture), 
+                            float.Parse(view[3], CultureInfo.InvariantCulture), 
+                            float.Parse(view[0], CultureInfo.InvariantCulture)));
                         state = LoadingState.Matrix;
 
                         // Reinitalize loop
@@ -436,27 +437,27 @@ namespace MVIR
 
             var camera = new Camera()
             {
-                FX = double.Parse(initCameraParamList[0][0]),
-                FY = double.Parse(initCameraParamList[1][1]),
-                CX = double.Parse(initCameraParamList[0][2]),
-                CY = double.Parse(initCameraParamList[1][2])
+                FX = double.Parse(initCameraParamList[0][0], CultureInfo.InvariantCulture),
+                FY = double.Parse(initCameraParamList[1][1], CultureInfo.InvariantCulture),
+                CX = double.Parse(initCameraParamList[0][2], CultureInfo.InvariantCulture),
+                CY = double.Parse(initCameraParamList[1][2], CultureInfo.InvariantCulture)
             };
 
             var matrix = Matrix4.Identity;
-            matrix.M00 = double.Parse(initCameraParamList[4][0]);
-            matrix.M01 = double.Parse(initCameraParamList[4][1]);
-            matrix.M02 = double.Parse(initCameraParamList[4][2]);
+            matrix.M00 = double.Parse(initCameraParamList[4][0], CultureInfo.InvariantCulture);
+            matrix.M01 = double.Parse(initCameraParamList[4][1], CultureInfo.InvariantCulture);
+            matrix.M02 = double.Parse(initCameraParamList[4][2], CultureInfo.InvariantCulture);
 
-            matrix.M10 = double.Parse(initCameraParamList[5][0]);
-            matrix.M11 = double.Parse(initCameraParamList[5][1]);
-            matrix.M12 = double.Parse(initCameraParamList[5][2]);
+            matrix.M10 = double.Parse(initCameraParamList[5][0], CultureInfo.InvariantCulture);
+            matrix.M11 = double.Parse(initCameraParamList[5][1], CultureInfo.InvariantCulture);
+            matrix.M12 = double.Parse(initCameraParamList[5][2], CultureInfo.InvariantCulture);
 
-            matrix.M20 = double.Parse(initCameraParamList[6][0]);
-            matrix.M21 = double.Parse(initCameraParamList[6][1]);
-            matrix.M22 = double.Parse(initCameraParamList[6][2]);
+            matrix.M20 = double.Parse(initCameraParamList[6][0], CultureInfo.InvariantCulture);
+            matrix.M21 = double.Parse(initCameraParamList[6][1], CultureInfo.InvariantCulture);
+            matrix.M22 = double.Parse(initCameraParamList[6][2], CultureInfo.InvariantCulture);
 
-            var position = new Vector3(double.Parse(initCameraParamList[7][0]), double.Parse(initCameraParamList[7][1]),
-                double.Parse(initCameraParamList[7][2]));
+            var position = new Vector3(double.Parse(initCameraParamList[7][0], CultureInfo.InvariantCulture), double.Parse(initCameraParamList[7][1], CultureInfo.InvariantCulture),
+                double.Parse(initCameraParamList[7][2], CultureInfo.InvariantCulture));
 
             camera.Rotation = Matrix4.ToQuaternion(matrix);
             camera.Position = position;
@@ -489,9 +490,9 @@ namespace MVIR
                 break;
               case 1:
                 string[] element0 = eachLine.Trim().Split(' ');
-                double fx = double.Parse(element0[0]);
-                double skew = double.Parse(element0[1]);
-                double cx = double.Parse(element0[2]);
+                double fx = double.Parse(element0[0], CultureInfo.InvariantCulture);
+                double skew = double.Parse(element0[1], CultureInfo.InvariantCulture);
+                double cx = double.Parse(element0[2], CultureInfo.InvariantCulture);
                 camera.FX = fx;
                 camera.Skew = skew;
                 camera.CX = cx;
@@ -499,8 +500,8 @@ namespace MVIR
                 break;
               case 2:
                 string[] element1 = eachLine.Trim().Split(' ');
-                double fyT = double.Parse(element1[1]);
-                double cyT = double.Parse(element1[2]);
+                double fyT = double.Parse(element1[1], CultureInfo.InvariantCulture);
+                double cyT = double.Parse(element1[2], CultureInfo.InvariantCulture);
                 camera.FY = fyT;
                 camera.CY = cyT;
                 ++counter;
@@ -510,8 +511,8 @@ namespace MVIR
                 break;
               case 4:
                 string[] element2 = eachLine.Trim().Split(' ');
-                double k1 = double.Parse(element2[0]);
-                double k2 = double.Parse(element2[1]);
+                double k1 = double.Parse(element2[0], CultureInfo.InvariantCulture);
+                double k2 = double.Parse(element2[1], CultureInfo.InvariantCulture);
                 camera.K1 = k1;
                 camera.K2 = k2;
                 ++counter;
@@ -519,10 +520,10 @@ namespace MVIR
               case 5:
                 matrix = Matrix4.Identity;
                 string[] element3 = eachLine.Trim().Split(' ');
-                double m00 = double.Parse(element3[0]);
-                double m01 = double.Parse(element3[1]);
-                double m02 = double.Parse(element3[2]);
-                double m03 = double.Parse(element3[3]);
+                double m00 = double.Parse(element3[0], CultureInfo.InvariantCulture);
+                double m01 = double.Parse(element3[1], CultureInfo.InvariantCulture);
+                double m02 = double.Parse(element3[2], CultureInfo.InvariantCulture);
+                double m03 = double.Parse(element3[3], CultureInfo.InvariantCulture);
                 matrix.M00 = m00;
                 matrix.M01 = m01;
                 matrix.M02 = m02;
@@ -531,10 +532,10 @@ namespace MVIR
                 break;
               case 6:
                 string[] element4 = eachLine.Trim().Split(' ');
-                double m10 = double.Parse(element4[0]);
-                double m11 = double.Parse(element4[1]);
-                double m12 = double.Parse(element4[2]);
-                double m13 = double.Parse(element4[3]);
+                double m10 = double.Parse(element4[0], CultureInfo.InvariantCulture);
+                double m11 = double.Parse(element4[1], CultureInfo.InvariantCulture);
+                double m12 = double.Parse(element4[2], CultureInfo.InvariantCulture);
+                double m13 = double.Parse(element4[3], CultureInfo.InvariantCulture);
                 matrix.M10 = m10;
                 matrix.M11 = m11;
                 matrix.M12 = m12;
@@ -543,10 +544,10 @@ namespace MVIR
                 break;
               case 7:
                 string[] element5 = eachLine.Trim().Split(' ');
-                double m20 = double.Parse(element5[0]);
-                double m21 = double.Parse(element5[1]);
-                double m22 = double.Parse(element5[2]);
-                double m23 = double.Parse(element5[3]);
+                double m20 = double.Parse(element5[0], CultureInfo.InvariantCulture);
+                double m21 = double.Parse(element5[1], CultureInfo.InvariantCulture);
+                double m22 = double.Parse(element5[2], CultureInfo.InvariantCulture);
+                double m23 = double.Parse(element5[3], CultureInfo.InvariantCulture);
                 matrix.M20 = m20;
                 matrix.M21 = m21;
                 matrix.M22 = m22;
@@ -610,32 +611,32 @@ namespace MVIR
                         writer.WriteLine(camera.OriginalFileName == null ? "" : camera.OriginalFileName);
 
                         // Save focal length
-                        writer.WriteLine("{0} {1}", camera.FX, camera.FY);
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1}", camera.FX, camera.FY));
 
                         // Save image center
-                        writer.WriteLine("{0} {1} {2} {3}", camera.CX, camera.CY, camera.Width, camera.Height);
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", camera.CX, camera.CY, camera.Width, camera.Height));
 
                         // Save translation
                         // T = CRt
                         // http://sourceforge.net/p/bundler/mailman/message/21127391/
                         Quaternion conjugate = Quaternion.Invert(camera.Rotation);
                         Matrix4 conjugateToMatrix = Matrix4.FromQuaternion(conjugate);
-                        Vector3 T = Vector3.Transform(Matrix4.FromQuaternion(camera.Rotation), camera.Position) * -1;
-                        writer.WriteLine("{0} {1} {2}", T.X, T.Y, T.Z);
+                        Vector3 T = Vector3.Transform(conjugateToMatrix, camera.Position) * -1;
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", T.X, T.Y, T.Z));
 
                         // Save position
-                        writer.WriteLine("{0} {1} {2}", camera.Position.X, camera.Position.Y, camera.Position.Z);
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", camera.Position.X, camera.Position.Y, camera.Position.Z));
 
                         // Save axis angle
                         writer.WriteLine("0 0 0");
 
                         // Save quaternion
-                        writer.WriteLine("{0} {1} {2} {3}", conjugate.W, conjugate.X, conjugate.Y, conjugate.Z);
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", conjugate.W, conjugate.X, conjugate.Y, conjugate.Z));
 
                         // Save matrix
-                        writer.WriteLine("{0} {1} {2}", conjugateToMatrix.M00, conjugateToMatrix.M01, conjugateToMatrix.M02);
-                        writer.WriteLine("{0} {1} {2}", conjugateToMatrix.M10, conjugateToMatrix.M11, conjugateToMatrix.M12);
-                        writer.WriteLine("{0} {1} {2}", conjugateToMatrix.M20, conjugateToMatrix.M21, conjugateToMatrix.M22);
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", conjugateToMatrix.M00, conjugateToMatrix.M01, conjugateToMatrix.M02));
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", conjugateToMatrix.M10, conjugateToMatrix.M11, conjugateToMatrix.M12));
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", conjugateToMatrix.M20, conjugateToMatrix.M21, conjugateToMatrix.M22));
 
                         // Save radial distortion
                         writer.WriteLine("0");
@@ -657,9 +658,9 @@ namespace MVIR
                 using (StreamWriter writer = new StreamWriter(stream))
                 {
                     // Save projection matrix
-                    writer.WriteLine("{0} {1} {2} {3}", projMatrix.M00, projMatrix.M01, projMatrix.M02, projMatrix.M03);
-                    writer.WriteLine("{0} {1} {2} {3}", projMatrix.M10, projMatrix.M11, projMatrix.M12, projMatrix.M13);
-                    writer.WriteLine("{0} {1} {2} {3}", projMatrix.M20, projMatrix.M21, projMatrix.M22, projMatrix.M23);
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", projMatrix.M00, projMatrix.M01, projMatrix.M02, projMatrix.M03));
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", projMatrix.M10, projMatrix.M11, projMatrix.M12, projMatrix.M13));
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", projMatrix.M20, projMatrix.M21, projMatrix.M22, projMatrix.M23));
                 }
             }
         }
@@ -686,19 +687,19 @@ namespace MVIR
 
                         var world = Matrix4.Invert(camera.World);
                         rotation = Matrix4.ToQuaternion(world);
-                        position = new Vector3(world.M03, world.M13, world.M23);
+                        position = camera.Position;
 
                         string content = "";
                         content += camera.FileName + "\t";
-                        content += camera.FX + " ";
-                        content += rotation.W + " ";
-                        content += rotation.X + " ";
-                        content += rotation.Y + " ";
-                        content += rotation.Z + " ";
-                        content += position.X + " ";
-                        content += position.Y + " ";
-                        content += position.Z + " ";
-                        content += camera.K1 + " ";
+                        content += camera.FX.ToString(CultureInfo.InvariantCulture) + " ";
+                        content += rotation.W.ToString(CultureInfo.InvariantCulture) + " ";
+                        content += rotation.X.ToString(CultureInfo.InvariantCulture) + " ";
+                        content += rotation.Y.ToString(CultureInfo.InvariantCulture) + " ";
+                        content += rotation.Z.ToString(CultureInfo.InvariantCulture) + " ";
+                        content += position.X.ToString(CultureInfo.InvariantCulture) + " ";
+                        content += position.Y.ToString(CultureInfo.InvariantCulture) + " ";
+                        content += position.Z.ToString(CultureInfo.InvariantCulture) + " ";
+                        content += camera.K1.ToString(CultureInfo.InvariantCulture) + " ";
                         content += 0;
 
 

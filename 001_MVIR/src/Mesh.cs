@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -164,52 +165,52 @@ namespace MVIR
                                                         {
                                                             // Position
                                                             case "x":
-                                                                v.X = float.Parse(body[i]);
+                                                                v.X = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readPos = true;
                                                                 break;
 
                                                             case "y":
-                                                                v.Y = float.Parse(body[i]);
+                                                                v.Y = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readPos = true;
                                                                 break;
 
                                                             case "z":
-                                                                v.Z = float.Parse(body[i]);
+                                                                v.Z = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readPos = true;
                                                                 break;
 
                                                             // Normal
                                                             case "nx":
-                                                                n.X = float.Parse(body[i]);
+                                                                n.X = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readNormal = true;
                                                                 break;
 
                                                             case "ny":
-                                                                n.Y = float.Parse(body[i]);
+                                                                n.Y = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readNormal = true;
                                                                 break;
 
                                                             case "nz":
-                                                                n.Z = float.Parse(body[i]);
+                                                                n.Z = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readNormal = true;
                                                                 break;
 
                                                             // Color
                                                             case "diffuse_red":
                                                             case "red":
-                                                                c.X = float.Parse(body[i]);
+                                                                c.X = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readColor = true;
                                                                 break;
 
                                                             case "diffuse_green":
                                                             case "green":
-                                                                c.Y = float.Parse(body[i]);
+                                                                c.Y = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readColor = true;
                                                                 break;
 
                                                             case "diffuse_blue":
                                                             case "blue":
-                                                                c.Z = float.Parse(body[i]);
+                                                                c.Z = float.Parse(body[i], CultureInfo.InvariantCulture);
                                                                 readColor = true;
                                                                 break;
                                                         }
@@ -396,7 +397,7 @@ namespace MVIR
                         case 2:     // Read Vertices
                             {
                                 string[] val = line.Trim().Split(' ');
-                                Vector3 pos = new Vector3(double.Parse(val[0]), double.Parse(val[1]), double.Parse(val[2]));
+                                Vector3 pos = new Vector3(double.Parse(val[0], CultureInfo.InvariantCulture), double.Parse(val[1], CultureInfo.InvariantCulture), double.Parse(val[2], CultureInfo.InvariantCulture));
                                 mesh.Vertices.Add(pos);
                                 if (mesh.Vertices.Count == vertexCount)
                                 {
@@ -469,11 +470,11 @@ namespace MVIR
                     Vector3 n = Vector3.Zero;
                     Vector3 c = Vector3.Zero;
 
-                    writer.Write("{0} {1} {2}", (float)v.X, (float)v.Y, (float)v.Z);
+                    writer.Write(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", (float)v.X, (float)v.Y, (float)v.Z));
                     if (hasNormal && i < Normals.Count)
                     {
                         n = Normals[i];
-                        writer.Write(" {0} {1} {2}", (float)n.X, (float)n.Y, (float)n.Z);
+                        writer.Write(string.Format(CultureInfo.InvariantCulture, " {0} {1} {2}", (float)n.X, (float)n.Y, (float)n.Z));
                     }
                     if (hasColor && i < Colors.Count)
                     {
@@ -534,14 +535,14 @@ namespace MVIR
                     Vector3 v = Vertices[i];
                     Vector3 n = Vector3.Zero;
 
-                    writer.Write("{0} {1} {2}", (float)v.X, (float)v.Y, (float)v.Z);
+                    writer.Write(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", (float)v.X, (float)v.Y, (float)v.Z));
                     if (hasNormal && i < Normals.Count)
                     {
                         n = Normals[i];
                         var nx = n.X;
                         var ny = n.Y;
                         var nz = n.Z;
-                        writer.Write(" {0} {1} {2}", (float)nx, (float)ny, (float)nz);
+                        writer.Write(string.Format(CultureInfo.InvariantCulture, " {0} {1} {2}", (float)nx, (float)ny, (float)nz));
                         writer.Write(" {0} {1} {2}", (byte)((nx + 1.0) * 0.5 * 255), (byte)((-ny + 1.0) * 0.5 * 255), (byte)((-nz + 1.0) * 0.5 * 255));
                     }
 

@@ -2,6 +2,7 @@ using MVIR.IO;
 using OpenCvSharp.CPlusPlus;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using IOPath = System.IO.Path;
 using IODirectory = System.IO.Directory;
@@ -123,7 +124,7 @@ namespace MVIR.Tools.ImportMVE
                                     max = camera.Height;
                                 }
 
-                                double focalLength = double.Parse(parts[1].Trim()) * max;
+                                double focalLength = double.Parse(parts[1].Trim(), CultureInfo.InvariantCulture) * max;
 
                                 camera.FX = focalLength;
                                 camera.FY = focalLength;
@@ -132,30 +133,30 @@ namespace MVIR.Tools.ImportMVE
                         case "principal_point":
                             {
                                 string[] values = parts[1].Trim().Split(' ');
-                                camera.CX = camera.Width * double.Parse(values[0]);
-                                camera.CY = camera.Height * double.Parse(values[1]);
+                                camera.CX = camera.Width * double.Parse(values[0], CultureInfo.InvariantCulture);
+                                camera.CY = camera.Height * double.Parse(values[1], CultureInfo.InvariantCulture);
                                 break;
                             }
                         case "rotation":
                             {
                                 string[] values = parts[1].Trim().Split(' ');
-                                worldToCamera.M00 = double.Parse(values[0]);
-                                worldToCamera.M01 = double.Parse(values[1]);
-                                worldToCamera.M02 = double.Parse(values[2]);
-                                worldToCamera.M10 = double.Parse(values[3]);
-                                worldToCamera.M11 = double.Parse(values[4]);
-                                worldToCamera.M12 = double.Parse(values[5]);
-                                worldToCamera.M20 = double.Parse(values[6]);
-                                worldToCamera.M21 = double.Parse(values[7]);
-                                worldToCamera.M22 = double.Parse(values[8]);
+                                worldToCamera.M00 = double.Parse(values[0], CultureInfo.InvariantCulture);
+                                worldToCamera.M01 = double.Parse(values[1], CultureInfo.InvariantCulture);
+                                worldToCamera.M02 = double.Parse(values[2], CultureInfo.InvariantCulture);
+                                worldToCamera.M10 = double.Parse(values[3], CultureInfo.InvariantCulture);
+                                worldToCamera.M11 = double.Parse(values[4], CultureInfo.InvariantCulture);
+                                worldToCamera.M12 = double.Parse(values[5], CultureInfo.InvariantCulture);
+                                worldToCamera.M20 = double.Parse(values[6], CultureInfo.InvariantCulture);
+                                worldToCamera.M21 = double.Parse(values[7], CultureInfo.InvariantCulture);
+                                worldToCamera.M22 = double.Parse(values[8], CultureInfo.InvariantCulture);
                                 break;
                             }
                         case "translation":
                             {
                                 string[] values = parts[1].Trim().Split(' ');
-                                worldToCamera.M03 = double.Parse(values[0]);
-                                worldToCamera.M13 = double.Parse(values[1]);
-                                worldToCamera.M23 = double.Parse(values[2]);
+                                worldToCamera.M03 = double.Parse(values[0], CultureInfo.InvariantCulture);
+                                worldToCamera.M13 = double.Parse(values[1], CultureInfo.InvariantCulture);
+                                worldToCamera.M23 = double.Parse(values[2], CultureInfo.InvariantCulture);
                                 break;
                             }                            
                     }

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
 
 namespace MVIR.Tests
 {
+    [DecimalComma]
     public class CameraTests
     {
         private static readonly double Half = Math.Sqrt(0.5);
@@ -52,7 +54,7 @@ namespace MVIR.Tests
 
         private static double[] Numbers(string line)
         {
-            return line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(double.Parse).ToArray();
+            return line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(value => double.Parse(value, CultureInfo.InvariantCulture)).ToArray();
         }
 
         [Fact]
@@ -69,6 +71,10 @@ namespace MVIR.Tests
             string path = Path.GetTempFileName();
             Camera.SaveToCameraV2(cameras, path);
             List<Camera> loaded = Camera.LoadFromCameraV2(path);
+
+            // Bundler's T is -R * C with the world-to-camera R that the file's matrix holds.
+            string[] lines = File.ReadAllLines(path).Where(line => line.Length > 0 && !line.StartsWith("#")).ToArray();
+            Assert.Equal(new double[] { -1, -3, 2 }, Numbers(lines[5]));
 
             Assert.Equal(2, loaded.Count);
             for (int i = 0; i < 2; i++)
@@ -169,6 +175,9 @@ namespace MVIR.Tests
             // World-to-camera rotation, W X Y Z.
             AssertNear(Half, Math.Abs(values[1]));
             AssertNear(-Half * Math.Sign(values[1]), values[2]);
+
+            // Camera centre.
+            Assert.Equal(new double[] { 1, 2, 3 }, values.Skip(5).Take(3));
             Assert.Equal(new[] { "", "0" }, lines.Skip(5));
         }
 

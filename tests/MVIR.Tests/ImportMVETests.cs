@@ -7,6 +7,7 @@ using Xunit;
 
 namespace MVIR.Tests
 {
+    [DecimalComma]
     public class ImportMVETests
     {
         // 4x3 and 2x5 RGB PNG images.

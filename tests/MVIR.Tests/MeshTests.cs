@@ -6,6 +6,7 @@ using Xunit;
 
 namespace MVIR.Tests
 {
+    [DecimalComma]
     public class MeshTests
     {
         private static Mesh CreateMesh(Vector3[] vertices, params (int, int, int)[] faces)
@@ -59,6 +60,7 @@ namespace MVIR.Tests
             mesh.Colors.AddRange(new[] { new Vector3(255, 0, 0), new Vector3(0, 128, 0), new Vector3(1, 2, 3) });
             string path = Path.GetTempFileName();
             mesh.SaveToPly(path);
+            Assert.Contains("1.5 0 0 0 1 0 0 128 0", File.ReadAllLines(path));
 
             Mesh loaded = Mesh.LoadFromPly(path);
             Mesh flipped = Mesh.LoadFromPly(path, flip: true);
