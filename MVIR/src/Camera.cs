@@ -153,8 +153,6 @@ namespace MVIR
                 if (this.rotation != value)
                 {
                     this.rotation = value;
-                    var rmatrix = Matrix4.FromQuaternion(this.rotation);
-
                     this.isDirty = true;
                 }
             }
